@@ -17,10 +17,10 @@ SceneManager.LoadScene("MainMenu");
 var menu = GameObject.Find("MainMenuHandler").GetComponent<MainMenuHandler>();
 var page = menu.UIHandler.TransistionToPage<MainMenuMainPage>();
 foreach (Transform item in page.hostButton.transform.parent)
-    Console.WriteLine($"{item.name}, shown {item.gameObject.activeSelf}: {item.GetComponentInChildren<TextMeshProUGUI>().text}");
+    Console.WriteLine($"{item.name}, shown {item.gameObject.activeSelf}: {item.GetComponentInChildren<TextMeshProUGUI>(true).text}");
 
 menu.Host(0);
-Console.WriteLine($"Host(0): loading \"{menu.UIHandler.GetComponentInChildren<MainMenuLoadingPage>().text}\", m_Hosting {menu.m_Hosting}, "
+Console.WriteLine($"Host(0): loading \"{menu.UIHandler.GetComponentInChildren<MainMenuLoadingPage>(true).text}\", m_Hosting {menu.m_Hosting}, "
     + $"offline mode {PhotonNetwork.OfflineMode}, {PhotonNetwork.CurrentRoom?.ToString() ?? "no room"}");
 Console.WriteLine($"Save in slot 0 {SaveSystem.HaveCurrentSave}, state "
     + $"{RetrievableSingleton<ConnectionStateHandler>.Instance.StateMachine.CurrentState?.GetType().Name}, scene {SceneManager.GetActiveScene().name}");

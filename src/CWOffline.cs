@@ -163,8 +163,8 @@ namespace CWOffline
             notice.name = "OfflineNotice";
             // The clone carries the source's localizer, which would restore the original text if
             // left in place.
-            UnityEngine.Object.Destroy(notice.GetComponentInChildren<GameObjectLocalizer>());
-            notice.GetComponentInChildren<TextMeshProUGUI>().text =
+            UnityEngine.Object.Destroy(notice.GetComponentInChildren<GameObjectLocalizer>(true));
+            notice.GetComponentInChildren<TextMeshProUGUI>(true).text =
                 Plugin.IsRussian ? "НЕТ ИНТЕРНЕТА, ИГРА ОФЛАЙН." : "YOU ARE CURRENTLY OFFLINE.";
 
             // First sibling puts the notice at the top of the layout, above the buttons.

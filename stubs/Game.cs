@@ -30,7 +30,7 @@ public class UIHandler : MonoBehaviour
 {
     public T TransistionToPage<T>() where T : UIPage
     {
-        foreach (var page in GetComponentsInChildren<UIPage>())
+        foreach (var page in GetComponentsInChildren<UIPage>(true))
             page.gameObject.SetActive(page is T);
         var next = GetComponentInChildren<T>();
         next.OnPageEnter();
@@ -68,7 +68,7 @@ public static class LocalizationKeys
 
 public static class SaveSystem
 {
-    public static HashSet<int> Saves = new(); // slots with a save
+    public static HashSet<int> Saves = new();
     public static bool USING_SAVE;
     private static int current;
 
@@ -90,7 +90,6 @@ public class GameHandler
     public static GameHandler Instance = new();
     public SettingsHandler SettingsHandler = new();
 
-    // Of the plugins that change play: none here.
     public static string GetPluginHash() => "vanilla";
 }
 
@@ -151,7 +150,6 @@ public class StartGameDoorNetworkHandler : MonoBehaviour
     public void RequestStartGame() => StartRequested = true;
 }
 
-// Lays out each scene as it loads.
 internal static class GameScenes
 {
     [ModuleInitializer]

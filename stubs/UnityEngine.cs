@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine, TMPro and Unity's Localization; hidden objects are searched too.
+// Stand-in for the Unity engine, TMPro and Unity's Localization.
 using System.Collections;
 using System.Reflection;
 using UnityEngine;
@@ -60,7 +60,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => transform.GetComponent<T>();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
     }
 
     public class Component : Object
@@ -69,10 +69,12 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public string name => gameObject.name;
         public T GetComponent<T>() => gameObject.components.OfType<T>().FirstOrDefault();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
-            gameObject.components.OfType<T>().Concat(transform.children.SelectMany(c => c.GetComponentsInChildren<T>())).ToArray();
+            includeInactive || gameObject.activeSelf
+                ? gameObject.components.OfType<T>().Concat(transform.children.SelectMany(c => c.GetComponentsInChildren<T>(includeInactive))).ToArray()
+                : [];
     }
 
     public class MonoBehaviour : Component { }
@@ -100,7 +102,7 @@ namespace UnityEngine.SceneManagement
     public class Scene
     {
         public string name;
-        internal Transform root = new(); // holds the scene's root objects
+        internal Transform root = new();
     }
 
     // The loaded scene replaces the one before, with its objects.
