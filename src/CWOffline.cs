@@ -291,8 +291,7 @@ namespace CWOffline
 
             Logger.LogInfo("Checking if offline...");
 
-            bool online = CheckInternet();
-            if (online)
+            if (CheckInternet())
             {
                 Logger.LogInfo("Game is online.");
                 return;
